@@ -118,7 +118,7 @@ namespace RenneTor
         /// </summary>
         static bool ParseIdentifier(string text, out string prefix, out string id)
         {
-            if (text.Contains(':'))
+            if (text.Contains(":"))
             {
                 var s = text.Split(':');
                 if (s.Length == 2)

@@ -6,21 +6,21 @@ using RenneTor.Properties;
 
 namespace RenneTor
 {
-    public class GraphEditorAssemblyRegistration : AssemblyRegistration
+    public class GraphEditorAssemblyRegistration : AssemblyUtility.AssemblyRegistration
     {
         public override void OnRegister()
         {
             if (EngineApp.ApplicationType == EngineApp.ApplicationTypeEnum.Editor)
             {
-                SceneEditor.Viewport_MouseDown_AfterTransformTool += SceneEditor_Viewport_MouseDown_AfterTransformTool;
-                SceneEditor.Viewport_MouseUp_AfterTransformTool += SceneEditor_Viewport_MouseUp_AfterTransformTool;
-                SceneEditor.Viewport_UpdateBeforeOutputEvent += SceneEditor_Viewport_UpdateBeforeOutputEvent;
+                Component_Scene_DocumentWindow.Viewport_MouseDown_AfterTransformTool += SceneEditor_Viewport_MouseDown_AfterTransformTool;
+                Component_Scene_DocumentWindow.Viewport_MouseUp_AfterTransformTool += SceneEditor_Viewport_MouseUp_AfterTransformTool;
+                Component_Scene_DocumentWindow.Viewport_UpdateBeforeOutputEvent += SceneEditor_Viewport_UpdateBeforeOutputEvent;
 
                 RegisterEditorActions();
             }
         }
 
-        void SceneEditor_Viewport_MouseDown_AfterTransformTool( SceneEditor sender, Viewport viewport, EMouseButtons button, ref bool handled )
+        void SceneEditor_Viewport_MouseDown_AfterTransformTool( Component_Scene_DocumentWindow sender, Viewport viewport, EMouseButtons button, ref bool handled )
         {
             if( button == EMouseButtons.Left )
             {
@@ -39,7 +39,7 @@ namespace RenneTor
             }
         }
 
-        void SceneEditor_Viewport_MouseUp_AfterTransformTool( SceneEditor sender, Viewport viewport, EMouseButtons button, ref bool handled, ref bool skipSelectionByButtonInMouseUp )
+        void SceneEditor_Viewport_MouseUp_AfterTransformTool( Component_Scene_DocumentWindow sender, Viewport viewport, EMouseButtons button, ref bool handled, ref bool skipSelectionByButtonInMouseUp )
         {
             var data = sender.Tag as Tuple<string, Component_Entity>;
             if( data != null && data.Item1 == "LinkCreation" )
@@ -83,7 +83,7 @@ namespace RenneTor
             }
         }
 
-        void SceneEditor_Viewport_UpdateBeforeOutputEvent( SceneEditor sender, Viewport viewport )
+        void SceneEditor_Viewport_UpdateBeforeOutputEvent( Component_Scene_DocumentWindow sender, Viewport viewport )
         {
             var data = sender.Tag as Tuple<string, Component_Entity>;
             if( data != null && data.Item1 == "LinkCreation" )
@@ -165,14 +165,14 @@ namespace RenneTor
 
             action.GetState += delegate ( EditorAction.GetStateContext context )
             {
-                var sceneEditor = context.ObjectsInFocus.DocumentWindow as SceneEditor;
+                var sceneEditor = context.ObjectsInFocus.DocumentWindow as Component_Scene_DocumentWindow;
                 if( sceneEditor != null )
                     context.Enabled = true;
             };
 
             action.Click += delegate ( EditorAction.ClickContext context )
             {
-                var sceneEditor = context.ObjectsInFocus.DocumentWindow as SceneEditor;
+                var sceneEditor = context.ObjectsInFocus.DocumentWindow as Component_Scene_DocumentWindow;
                 if( sceneEditor != null )
                 {
                     var scene = sceneEditor.Scene;
