@@ -167,6 +167,10 @@ namespace RenneTor
                 action.Click += delegate (EditorAction.ClickContext context)
                 {
                     LocalStorage.Test();
+
+                    var resourcesWindow = EditorAPI.FindWindow<ResourcesWindow>();
+                    if (resourcesWindow != null)
+                        resourcesWindow.ContentBrowser1.UpdateData();
                 };
 
                 EditorActions.Register(action);
@@ -314,103 +318,109 @@ namespace RenneTor
                 {
                     var docWindow = context.ObjectsInFocus.DocumentWindow as Component_Scene_DocumentWindow;
                     if (docWindow != null)
-                    {
-                        var scene = docWindow.Scene;
-
-                        //create components for all entities
-                        if (!LocalStorage.GetEntities("", out var ents))
-                        {
-
-                        }
-                        var newObjects = new List<Component>();{
-                            // Maps a stored entity id to its scene object so links can be resolved
-                            // by id. A later duplicate id replaces the earlier entry.
-                            var entitiesToObjects = new Dictionary<long, Component_Entity>();
-
-                            for (int eI = 0; eI < ents.Length; eI++)
-                            {
-                                var ent = ents[eI];
-
-                                var type = GetEntityTypeByTypeName(ent.Type);
-                                var entity = (Component_Entity)scene.CreateComponent(type);
-                                newObjects.Add(entity);
-
-                                //mark local storage entity id
-                                entity.Identifier = "LocalStorage:" + ent.Id.ToString();
-
-                                entity.Name = ent.Name;
-
-                                //set initial transform to avoid Zero Scale error and overlapping
-                                {
-                                    // Places the entities evenly on a circle of radius 5 around
-                                    // the scene origin. With 4 entities the angles are 0, 90, 180
-                                    // and 270 degrees.
-                                    var perAngle = Math.PI * 2 / ents.Length * eI;
-                                    var offset = new Vector3(Math.Cos(perAngle), Math.Sin(perAngle), 0) * 5;
-                                    entity.Transform = new Transform(offset);
-                                }
-
-                                entity.Enabled = true;
-
-                                entitiesToObjects[ent.Id] = entity;
-                            }
-
-                            //create components for each link
-                            {
-                                // Every link is reported by both of its ends, so the set keeps
-                                // each link id once and avoids duplicate link components.
-                                var links = new ESet<long>();
-                                foreach (var ent in ents)
-                                {
-                                    if (!LocalStorage.GetLinksByEntity(ent.Id, out var linkIDs, out _))
-                                    {
-
-                                    }
-                                    foreach (var linkID in linkIDs)
-                                        links.AddWithCheckAlreadyContained(linkID);
-                                }
-
-                                foreach (var linkID in links)
-                                {
-                                    if (!LocalStorage.GetLinkData(linkID, out var linkData))
-                                    {
-
-                                    }
-
-                                    // Links whose ends are not both among the created entities are
-                                    // skipped.
-                                    if (entitiesToObjects.ContainsKey(linkData.Source) &&
-                                        entitiesToObjects.ContainsKey(linkData.Target))
-                                    {
-                                        var objSource = entitiesToObjects[linkData.Source];
-                                        var objTarget = entitiesToObjects[linkData.Target];
-
-                                        {
-                                            // Link components are children of entity objects
-                                            // already in newObjects, so they are not added to the
-                                            // undo list themselves.
-                                            var link = objSource.CreateComponent<Component_Link>();
-                                            link.Destination = ReferenceUtility.MakeThisReference(link, objTarget);
-                                            link.Enabled = true;
-                                        }
-                                    }
-                                }
-                            }
-                        }
-
-                        if (newObjects.Count > 0)
-                        {
-                            var document = context.ObjectsInFocus.DocumentWindow.Document;
-
-                            var u = new UndoActionComponentCreateDelete(document, newObjects, true);
-                            document.UndoSystem.CommitAction(u);
-
-                            document.Modified = true;
-                        }
-                    }
+                        GenerateGraph(docWindow);
                 };
 
                 EditorActions.Register(action);
+            }
+        }
+
+        /// <summary>
+        /// Fills the scene of the window with every stored entity and the stored links between them.
+        /// </summary>
+        static void GenerateGraph(Component_Scene_DocumentWindow docWindow)
+        {
+            var scene = docWindow.Scene;
+
+            //create components for all entities
+            if (!LocalStorage.GetEntities("", out var ents))
+            {
+
+            }
+            var newObjects = new List<Component>();{
+                // Maps a stored entity id to its scene object so links can be resolved
+                // by id. A later duplicate id replaces the earlier entry.
+                var entitiesToObjects = new Dictionary<long, Component_Entity>();
+
+                for (int eI = 0; eI < ents.Length; eI++)
+                {
+                    var ent = ents[eI];
+
+                    var type = GetEntityTypeByTypeName(ent.Type);
+                    var entity = (Component_Entity)scene.CreateComponent(type);
+                    newObjects.Add(entity);
+
+                    //mark local storage entity id
+                    entity.Identifier = "LocalStorage:" + ent.Id.ToString();
+
+                    entity.Name = ent.Name;
+
+                    //set initial transform to avoid Zero Scale error and overlapping
+                    {
+                        // Places the entities evenly on a circle of radius 5 around
+                        // the scene origin. With 4 entities the angles are 0, 90, 180
+                        // and 270 degrees.
+                        var perAngle = Math.PI * 2 / ents.Length * eI;
+                        var offset = new Vector3(Math.Cos(perAngle), Math.Sin(perAngle), 0) * 5;
+                        entity.Transform = new Transform(offset);
+                    }
+
+                    entity.Enabled = true;
+
+                    entitiesToObjects[ent.Id] = entity;
+                }
+
+                //create components for each link
+                {
+                    // Every link is reported by both of its ends, so the set keeps
+                    // each link id once and avoids duplicate link components.
+                    var links = new ESet<long>();
+                    foreach (var ent in ents)
+                    {
+                        if (!LocalStorage.GetLinksByEntity(ent.Id, out var linkIDs, out _))
+                        {
+
+                        }
+                        foreach (var linkID in linkIDs)
+                            links.AddWithCheckAlreadyContained(linkID);
+                    }
+
+                    foreach (var linkID in links)
+                    {
+                        if (!LocalStorage.GetLinkData(linkID, out var linkData))
+                        {
+
+                        }
+
+                        // Links whose ends are not both among the created entities are
+                        // skipped.
+                        if (entitiesToObjects.ContainsKey(linkData.Source) &&
+                            entitiesToObjects.ContainsKey(linkData.Target))
+                        {
+                            var objSource = entitiesToObjects[linkData.Source];
+                            var objTarget = entitiesToObjects[linkData.Target];
+
+                            {
+                                // Link components are children of entity objects
+                                // already in newObjects, so they are not added to the
+                                // undo list themselves.
+                                var link = objSource.CreateComponent<Component_Link>();
+                                link.Destination = ReferenceUtility.MakeThisReference(link, objTarget);
+                                link.Enabled = true;
+                            }
+                        }
+                    }
+                }
+            }
+
+            if (newObjects.Count > 0)
+            {
+                var document = docWindow.Document;
+
+                var u = new UndoActionComponentCreateDelete(document, newObjects, true);
+                document.UndoSystem.CommitAction(u);
+
+                document.Modified = true;
             }
         }
 
@@ -506,12 +516,14 @@ namespace RenneTor
                             {
                                 var item1 = new KryptonContextMenuItem(Translate("Generate Scene"), null, delegate (object s, EventArgs e2)
                                 {
+                                    GenerateGraph(EditorAPI.OpenNewScene(projectItem.text));
                                 });
                                 item1.Enabled = true;
                                 items.Add(item1);
 
                                 var item2 = new KryptonContextMenuItem(Translate("New Scene"), null, delegate (object s, EventArgs e2)
                                   {
+                                      EditorAPI.OpenNewScene(projectItem.text);
                                   });
                                 item2.Enabled = true;
                                 items.Add(item2);
