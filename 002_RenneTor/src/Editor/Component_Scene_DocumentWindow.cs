@@ -41,10 +41,15 @@ namespace RenneTor.Editor
             UpdateViewport(Point.Empty);
         }
 
+        void UpdateViewport()
+        {
+            Viewport.CameraSettings = new ViewportCameraSettings(Scene.CameraEditor2D.Value.TransformV.Position, ClientSize);
+        }
+
         void UpdateViewport(Point mouse)
         {
             Viewport.MousePosition = new Vector2(mouse.X, mouse.Y);
-            Viewport.CameraSettings = new ViewportCameraSettings(Scene.CameraEditor2D.Value.TransformV.Position, ClientSize);
+            UpdateViewport();
         }
 
         static IEnumerable<Component> GetEnabledComponents(Component parent)
@@ -86,7 +91,7 @@ namespace RenneTor.Editor
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            UpdateViewport(PointToClient(MousePosition));
+            UpdateViewport();
             Viewport.Simple3DRenderer = new Simple3DRenderer(e.Graphics, Viewport.CameraSettings);
             var radius = (float)(MarkerRadius * ViewportCameraSettings.PixelsPerUnit);
             foreach (var obj in GetEnabledComponents(Scene).OfType<Component_ObjectInSpace>())
