@@ -38,7 +38,7 @@ namespace RenneTor.Editor
             BackColor = Color.FromArgb(45, 45, 48);
             var camera = new Component_Camera { Transform = new Transform(new Vector3(0, 0, 10)) };
             Scene.CameraEditor2D = ReferenceUtility.MakeThisReference(Scene, camera);
-            UpdateViewport(Point.Empty);
+            UpdateViewport();
         }
 
         void UpdateViewport()
