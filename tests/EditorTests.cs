@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using RenneTor.Editor;
 using Xunit;
 
@@ -375,6 +376,24 @@ namespace RenneTor.Tests
             ClickToolbar("Undo");
             Assert.Equal(5, Entities.Length);
             Assert.Equal(2, alex.Components.Count);
+        }
+
+        [Fact]
+        public void GetLinkedEntitiesSkipsLinksToMissingRecords()
+        {
+            LocalStorage.Test();
+            var xml = XDocument.Load(LocalStorage.FilePath);
+            xml.Root.Elements("Entities").Single(e => (string)e.Element("Name") == "Sample Corp").Remove();
+            xml.Save(LocalStorage.FilePath);
+            var alex = AddEntity("Alex Miller", 0, 0);
+            alex.Identifier = "LocalStorage:1";
+            window.SelectObjects(new object[] { alex });
+
+            Click("Get Linked Entities");
+            Assert.Equal(new[] { "Alex Miller", "Annual Meeting" }, Entities.Select(e => e.Name));
+
+            ClickToolbar("Undo");
+            Assert.Single(Entities);
         }
 
         [Fact]

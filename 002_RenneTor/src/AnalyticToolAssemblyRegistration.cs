@@ -216,16 +216,16 @@ namespace RenneTor
                             {
                                 var scene = objb.ParentScene;
 
-                                // Entities not marked with a local storage identifier are skipped;
-                                // the id part must parse as a long or long.Parse throws.
-                                if (!ParseIdentifier(objb.Identifier, out _, out var lsIDstr))
+                                // Entities not marked with a local storage identifier, or whose id
+                                // part is not a number, are skipped.
+                                if (!ParseIdentifier(objb.Identifier, out var prefix, out var lsIDstr) || prefix != "LocalStorage" || !long.TryParse(lsIDstr, out var lsID))
                                 {
                                     continue;
                                 }
-                                var lsID = long.Parse(lsIDstr);
 
                                 if (!LocalStorage.GetLinksByEntity(lsID, out var linkIDs, out _))
                                 {
+                                    continue;
                                 }
 
                                 // Get all linked entities
@@ -234,7 +234,7 @@ namespace RenneTor
                                 {
                                     if (!LocalStorage.GetLinkData(linkID, out var linkData))
                                     {
-
+                                        continue;
                                     }
 
                                     // Links are treated as undirected, so the neighbour is
@@ -252,7 +252,7 @@ namespace RenneTor
                                 {
                                     if (!LocalStorage.GetEntityData(linkedEntityID, out var entityData))
                                     {
-
+                                        continue;
                                     }
 
                                     //create
@@ -335,7 +335,7 @@ namespace RenneTor
             //create components for all entities
             if (!LocalStorage.GetEntities("", out var ents))
             {
-
+                return;
             }
             var newObjects = new List<Component>();{
                 // Maps a stored entity id to its scene object so links can be resolved
@@ -379,7 +379,7 @@ namespace RenneTor
                     {
                         if (!LocalStorage.GetLinksByEntity(ent.Id, out var linkIDs, out _))
                         {
-
+                            continue;
                         }
                         foreach (var linkID in linkIDs)
                             links.AddWithCheckAlreadyContained(linkID);
@@ -389,7 +389,7 @@ namespace RenneTor
                     {
                         if (!LocalStorage.GetLinkData(linkID, out var linkData))
                         {
-
+                            continue;
                         }
 
                         // Links whose ends are not both among the created entities are
@@ -457,7 +457,7 @@ namespace RenneTor
 
                     if (!LocalStorage.GetProjects(out var projects, out _))
                     {
-
+                        projects = new LocalStorage.ProjectData[0];
                     }
                     foreach (var project in projects)
                     {
@@ -491,7 +491,7 @@ namespace RenneTor
 
                         if (!LocalStorage.GetEntities(typeName, out var entities))
                         {
-
+                            continue;
                         }
                         foreach (var entity in entities)
                         {
