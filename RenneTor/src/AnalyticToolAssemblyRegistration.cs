@@ -120,11 +120,11 @@ namespace RenneTor
         {
             if (text.Contains(":"))
             {
-                var s = text.Split(':');
-                if (s.Length == 2)
+                var parts = text.Split(':');
+                if (parts.Length == 2)
                 {
-                    prefix = s[0];
-                    id = s[1];
+                    prefix = parts[0];
+                    id = parts[1];
                     return true;
                 }
             }
@@ -212,13 +212,13 @@ namespace RenneTor
                             // Each selected entity gets its own row of linked entities, so two
                             // selected entities sharing a neighbour each receive a separate copy
                             // of it.
-                            foreach (Component_Entity objb in objs)
+                            foreach (Component_Entity selectedEntity in objs)
                             {
-                                var scene = objb.ParentScene;
+                                var scene = selectedEntity.ParentScene;
 
                                 // Entities not marked with a local storage identifier, or whose id
                                 // part is not a number, are skipped.
-                                if (!ParseIdentifier(objb.Identifier, out var prefix, out var lsIDstr) || prefix != "LocalStorage" || !long.TryParse(lsIDstr, out var lsID))
+                                if (!ParseIdentifier(selectedEntity.Identifier, out var prefix, out var lsIDstr) || prefix != "LocalStorage" || !long.TryParse(lsIDstr, out var lsID))
                                 {
                                     continue;
                                 }
@@ -246,7 +246,7 @@ namespace RenneTor
                                 }
 
                                 // Create objects to display linked entities
-                                var newEntityPosition = objb.TransformV.Position
+                                var newEntityPosition = selectedEntity.TransformV.Position
                                     + new Vector3(((linkedEntityIDs.Count / 2.0) * -3.0) + 1.5, -3.0, 0.0);
                                 foreach (var linkedEntityID in linkedEntityIDs)
                                 {
@@ -268,7 +268,7 @@ namespace RenneTor
                                         entity.Enabled = true;
 
                                         //link
-                                        var link = objb.CreateComponent<Component_Link>();
+                                        var link = selectedEntity.CreateComponent<Component_Link>();
                                         newComponents.Add(link);
                                         link.Destination = ReferenceUtility.MakeThisReference(link, entity);
                                         link.Enabled = true;
@@ -514,14 +514,14 @@ namespace RenneTor
                             var projectItem = contentItem as ContentBrowserItem_Project;
                             if (projectItem != null)
                             {
-                                var item1 = new KryptonContextMenuItem(Translate("Generate Scene"), null, delegate (object s, EventArgs e2)
+                                var item1 = new KryptonContextMenuItem(Translate("Generate Scene"), null, delegate (object s, EventArgs e)
                                 {
                                     GenerateGraph(EditorAPI.OpenNewScene(projectItem.text));
                                 });
                                 item1.Enabled = true;
                                 items.Add(item1);
 
-                                var item2 = new KryptonContextMenuItem(Translate("New Scene"), null, delegate (object s, EventArgs e2)
+                                var item2 = new KryptonContextMenuItem(Translate("New Scene"), null, delegate (object s, EventArgs e)
                                   {
                                       EditorAPI.OpenNewScene(projectItem.text);
                                   });
@@ -534,7 +534,7 @@ namespace RenneTor
                             if (groupItem != null)
                             {
                                 var text = "Add " + groupItem.typeName;
-                                var item = new KryptonContextMenuItem(text, EditorResourcesCache.New, delegate (object s, EventArgs e2)
+                                var item = new KryptonContextMenuItem(text, EditorResourcesCache.New, delegate (object s, EventArgs e)
                                 {
                                     NewEntityDialog(groupItem.typeName);
                                 });
@@ -546,14 +546,14 @@ namespace RenneTor
                             var entityItem = contentItem as ContentBrowserItem_Entity;
                             if (entityItem != null)
                             {
-                                var item1 = new KryptonContextMenuItem(Translate("Edit"), EditorResourcesCache.Edit, delegate (object s, EventArgs e2)
+                                var item1 = new KryptonContextMenuItem(Translate("Edit"), EditorResourcesCache.Edit, delegate (object s, EventArgs e)
                                 {
                                     EditEntityDialog(entityItem.id);
                                 });
                                 item1.Enabled = true;
                                 items.Add(item1);
 
-                                var item2 = new KryptonContextMenuItem(Translate("Delete"), EditorResourcesCache.Delete, delegate (object s, EventArgs e2)
+                                var item2 = new KryptonContextMenuItem(Translate("Delete"), EditorResourcesCache.Delete, delegate (object s, EventArgs e)
                                 {
                                     DeleteEntityDialog(entityItem.id, entityItem.text);
                                 });
@@ -570,7 +570,7 @@ namespace RenneTor
         {
             var properties = new NewOrEditEntityProperties(typeName);
             // The validation callback always accepts, so an empty name is passed on to storage.
-            var form = new SpecifyParametersForm("New Entity", properties, delegate (ref string error2)
+            var form = new SpecifyParametersForm("New Entity", properties, delegate (ref string error)
             {
                 return true;
             });
@@ -599,7 +599,7 @@ namespace RenneTor
             var properties = new NewOrEditEntityProperties(entityData.Type);
             // Prefills the dialog with the stored name so OK without changes keeps it.
             properties.Name = entityData.Name; ;
-            var form = new SpecifyParametersForm("Edit Entity", properties, delegate (ref string error2)
+            var form = new SpecifyParametersForm("Edit Entity", properties, delegate (ref string error)
             {
                 return true;
             });
@@ -759,9 +759,9 @@ namespace RenneTor
                         // the camera, so the arrow tip stays at the source's depth.
                         var plane = Plane.FromPointAndNormal(origin, dir);
 
-                        double d2 = default;
-                        if (plane.Intersects(ray, out d2))
-                            end = ray.GetPointOnRay(d2);
+                        double scale = default;
+                        if (plane.Intersects(ray, out scale))
+                            end = ray.GetPointOnRay(scale);
                     }
 
                     if (end != null)
