@@ -337,7 +337,8 @@ namespace RenneTor
             {
                 return;
             }
-            var newObjects = new List<Component>();{
+            var newObjects = new List<Component>();
+            {
                 // Maps a stored entity id to its scene object so links can be resolved
                 // by id. A later duplicate id replaces the earlier entry.
                 var entitiesToObjects = new Dictionary<long, Component_Entity>();
@@ -598,7 +599,7 @@ namespace RenneTor
 
             var properties = new NewOrEditEntityProperties(entityData.Type);
             // Prefills the dialog with the stored name so OK without changes keeps it.
-            properties.Name = entityData.Name; ;
+            properties.Name = entityData.Name;
             var form = new SpecifyParametersForm("Edit Entity", properties, delegate (ref string error)
             {
                 return true;
@@ -665,10 +666,6 @@ namespace RenneTor
                 {
                     entity.Name = entityData.Name;
                 }
-                else
-                {
-
-                }
             }
         }
 
@@ -685,10 +682,6 @@ namespace RenneTor
                 {
                     sender.Tag = Tuple.Create("LinkCreation", selectedItem);
                     handled = true;
-                }
-                else
-                {
-
                 }
             }
         }
@@ -759,8 +752,7 @@ namespace RenneTor
                         // the camera, so the arrow tip stays at the source's depth.
                         var plane = Plane.FromPointAndNormal(origin, dir);
 
-                        double scale = default;
-                        if (plane.Intersects(ray, out scale))
+                        if (plane.Intersects(ray, out var scale))
                             end = ray.GetPointOnRay(scale);
                     }
 
